@@ -14,7 +14,7 @@ namespace Tests
 
             Assert.Equal(0, run.Run("c2"));
 
-            Assert.Equal("4 26 1\n", run.ReadFile("bios.txt"));
+            Assert.Equal(new[] { "4 26 1" }, run.ReadLines("bios.txt"));
             Assert.Equal(new[] { "CC30workaround, Fix Unlock C2" }, run.EventLog());
         }
     }

@@ -93,10 +93,18 @@ namespace Tests
                 .ToArray();
         }
 
-        public string ReadFile(string name)
+        /// <summary>
+        /// The lines of a file in STUB_DIR, such as bios.txt or devices.log; none when it is absent.
+        /// </summary>
+        public string[] ReadLines(string name)
         {
             string file = Path.Combine(Dir, name);
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+        }
+
+        public void WriteLines(string name, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(Dir, name), lines);
         }
     }
 }
