@@ -540,13 +540,11 @@ namespace CC30Workaround
                         findPowerSavingMode = true;
                     }
 
-                    // tmpKey holds the path recorded when PowerSavingMode was seen. If
-                    // PnPCapabilities appears before PowerSavingMode in this key's value order,
-                    // tmpKey still holds the previous adapter's path, or null for the first key.
+                    // PnPCapabilities is written on the adapter key in which it is found.
                     if (subValue.Equals("PnPCapabilities"))
                     {
                         // 256 is 0x100, written as a DWORD. The log text reports it as 1.
-                        Registry.SetValue(tmpKey, "PnPCapabilities", 256, Microsoft.Win32.RegistryValueKind.DWord);
+                        Registry.SetValue(deviceKey.ToString(), "PnPCapabilities", 256, Microsoft.Win32.RegistryValueKind.DWord);
                         DebugLog("CC30workaround, Enable Realtek PCIe GBE Family Controller, PnPCapabilities=1");
                     }
 
