@@ -89,6 +89,14 @@ namespace Tests
 
             Assert.Equal(new[] { @"disable 2 ACPI\VEN_ETD&DEV_0465", @"enable 2 ACPI\VEN_ETD&DEV_0465", "rescan" }, run.ReadLines("devices.log"));
             Assert.Equal(new[] { "CC30workaround, fix PS2 Mouse" }, run.EventLog());
+
+            // Hardware IDs that need more than the first 512-byte buffer are read in full.
+            StubRun longIds = new StubRun();
+            longIds.WriteLines("devices.txt", Mouse + " started " + string.Join(";", Enumerable.Range(0, 12).Select(n => @"ACPI\VEN_SYNA&DEV_1201&SUBSYS_" + n.ToString("D4"))));
+
+            Assert.Equal(0, longIds.Run("fpm"));
+
+            Assert.Equal(new[] { @"disable 1 ACPI\VEN_SYNA&DEV_1201&SUBSYS_0000", @"enable 1 ACPI\VEN_SYNA&DEV_1201&SUBSYS_0000", "rescan" }, longIds.ReadLines("devices.log"));
         }
 
         [Fact]

@@ -60,6 +60,8 @@ namespace Tests
             run.SetValue(Lan + @"\0000", "PnPCapabilities", 24);
             run.SetValue(Lan + @"\0001", "PowerSavingMode", "0");
             run.SetValue(Lan + @"\0002", "PnPCapabilities", 24);
+            run.SetValue(Lan + @"\0003", "PowerSavingMode", "0");
+            run.SetValue(Lan + @"\0003", "PnPCapabilities", 24);
             run.SetValue(string.Format(RealtekWdf, "96001558"), "IdleInWorkingState", 0);
             run.SetValue(string.Format(RealtekWdf, "96001558"), "WakeFromSleepState", 0);
             run.SetValue(string.Format(RealtekWdf, "A5011558"), "IdleInWorkingState", 0);
@@ -70,11 +72,13 @@ namespace Tests
             Assert.Equal("string:1", run.GetValue(Lan + @"\0001", "PowerSavingMode"));
             Assert.Null(run.GetValue(Lan + @"\0001", "PnPCapabilities"));
             Assert.Equal("int:256", run.GetValue(Lan + @"\0002", "PnPCapabilities"));
+            Assert.Equal("string:1", run.GetValue(Lan + @"\0003", "PowerSavingMode"));
+            Assert.Equal("int:256", run.GetValue(Lan + @"\0003", "PnPCapabilities"));
             Assert.Equal("int:1", run.GetValue(string.Format(RealtekWdf, "96001558"), "IdleInWorkingState"));
             Assert.Equal("int:1", run.GetValue(string.Format(RealtekWdf, "96001558"), "WakeFromSleepState"));
             Assert.Equal("int:1", run.GetValue(string.Format(RealtekWdf, "A5011558"), "IdleInWorkingState"));
             Assert.Null(run.GetValue(string.Format(RealtekWdf, "A5011558"), "WakeFromSleepState"));
-            Assert.Equal(new[] { "IdleInWorkingState=1", "IdleInWorkingState=1", "PnPCapabilities=1", "PnPCapabilities=1", "PowerSavingMode=1", "WakeFromSleepState=1" },
+            Assert.Equal(new[] { "IdleInWorkingState=1", "IdleInWorkingState=1", "PnPCapabilities=1", "PnPCapabilities=1", "PnPCapabilities=1", "PowerSavingMode=1", "PowerSavingMode=1", "WakeFromSleepState=1" },
                 run.EventLog().Select(line => line.Replace("CC30workaround, Enable Realtek PCIe GBE Family Controller, ", "")).OrderBy(line => line));
         }
 

@@ -491,6 +491,12 @@ namespace CC30Workaround
             // later adapters keep their setting.
             foreach(string keyName in regSubKey)
             {
+                // Skips the "Properties" subkey, as EnableNetworkPowerSavingMode does, because it
+                // is not an adapter instance.
+                if (keyName.ToLower().Equals("properties"))
+                {
+                    continue;
+                }
                 deviceKey = search.OpenSubKey(keyName);
                 if (deviceKey.GetValue("PowerSavingMode") != null)
                 {
@@ -500,9 +506,12 @@ namespace CC30Workaround
                     // The value is written as the string "0", which becomes REG_SZ, not a DWORD.
                     Registry.SetValue(tmpKey, "PowerSavingMode", "0");
                     DebugLog("CC30workaround, Disable Realtek PCIe GBE Family Controller, PowerSavingMode=0");
+                    deviceKey.Close();
                     break;
                 }
+                deviceKey.Close();
             }
+            search.Close();
         }
 
         //Enable network power saving mode
@@ -527,9 +536,10 @@ namespace CC30Workaround
                 deviceKey = search.OpenSubKey(keyName);
                 string [] subValueList = deviceKey.GetValueNames();
 
-                // Resets for each adapter key. The inner loop stops once PowerSavingMode has been
-                // written.
+                // Resets for each adapter key. The inner loop stops once both PowerSavingMode and
+                // PnPCapabilities have been written.
                 bool findPowerSavingMode = false;
+                bool findPnPCapabilities = false;
                 foreach(string subValue in subValueList)
                 {
                     if (subValue.Equals("PowerSavingMode"))
@@ -546,9 +556,10 @@ namespace CC30Workaround
                         // 256 is 0x100, written as a DWORD. The log text reports it as 1.
                         Registry.SetValue(deviceKey.ToString(), "PnPCapabilities", 256, Microsoft.Win32.RegistryValueKind.DWord);
                         DebugLog("CC30workaround, Enable Realtek PCIe GBE Family Controller, PnPCapabilities=1");
+                        findPnPCapabilities = true;
                     }
 
-                    if (findPowerSavingMode == true)
+                    if (findPowerSavingMode == true && findPnPCapabilities == true)
                     {
                         break;
                     }
@@ -671,10 +682,17 @@ namespace CC30Workaround
                 // terminators.
                 const uint buffSize = 4 * 128;
                 pBuff = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)buffSize);
-                // bufferSize receives the byte count the property needs. Only that many bytes are
-                // copied and decoded.
+                // bufferSize receives the byte count the property needs. A property that needs
+                // more than buffSize is read again into a buffer of that size. Only that many
+                // bytes are copied and decoded.
                 bufferSize = 0;
                 SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out propType, pBuff, buffSize, ref bufferSize);
+                if (bufferSize > buffSize)
+                {
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pBuff);
+                    pBuff = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)bufferSize);
+                    SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out propType, pBuff, bufferSize, ref bufferSize);
+                }
                 byte[] retBuff = new byte[bufferSize];
                 System.Runtime.InteropServices.Marshal.Copy(pBuff, retBuff, 0, (int)bufferSize);
                 // The last error is read after Marshal.Copy, not straight after the API call. Any
@@ -1075,9 +1093,14 @@ namespace CC30Workaround
                                 || devicingInfo.Contains("ACPI\\VEN_FTE&DEV_1000"))
                             {
                                 int devicestatus = 0, probnum = 0;
-                                // The status result is overwritten without being checked. The
-                                // matched device is always cycled with a 1 s gap.
+                                // A matched device whose status cannot be read is not present
+                                // and is skipped. The present one is cycled with a 1 s gap.
                                 int hr = CM_Get_DevNode_Status(ref devicestatus, ref probnum, devdata.devInst, CM_LOCATE_DEVNODE_NORMAL);
+                                if (hr != CR_SUCCESS)
+                                {
+                                    i++;
+                                    continue;
+                                }
                                 hr = CM_Disable_DevNode(devdata.devInst, 0x00000000);
                                 System.Threading.Thread.Sleep(1000);
                                 hr = CM_Enable_DevNode(devdata.devInst, 0x00000000);
@@ -1100,8 +1123,8 @@ namespace CC30Workaround
         }
 
         /// <summary>
-        /// OnOff 1 enables the first matching USB device. OnOff 0 disables it three times, 100 ms
-        /// apart. Any other value finds the device and changes nothing.
+        /// OnOff 1 enables the first matching USB device whose status can be read. OnOff 0 disables
+        /// it three times, 100 ms apart. Any other value finds the device and changes nothing.
         /// </summary>
         public static void V150PNxSetCCD(int OnOff)
         {
@@ -1137,6 +1160,11 @@ namespace CC30Workaround
                             {
                                 int devicestatus = 0, probnum = 0;
                                 int hr = CM_Get_DevNode_Status(ref devicestatus, ref probnum, devdata.devInst, CM_LOCATE_DEVNODE_NORMAL);
+                                if (hr != CR_SUCCESS)
+                                {
+                                    i++;
+                                    continue;
+                                }
                                 if (OnOff == 1)
                                 {
                                     hr = CM_Enable_DevNode(devdata.devInst, 0x00000000);
@@ -1154,8 +1182,8 @@ namespace CC30Workaround
                             }
                         }
                     }
-                    // The index advances only here, so this must stay the last statement of the
-                    // loop body.
+                    // The index advances here and before each continue, so this must stay the
+                    // last statement of the loop body.
                     i++;
                 }
             }
@@ -1207,6 +1235,11 @@ namespace CC30Workaround
                             {
                                 int devicestatus = 0, probnum = 0;
                                 int hr = CM_Get_DevNode_Status(ref devicestatus, ref probnum, devdata.devInst, CM_LOCATE_DEVNODE_NORMAL);
+                                if (hr != CR_SUCCESS)
+                                {
+                                    i++;
+                                    continue;
+                                }
                                 if (OnOff == 1)
                                 {
                                     hr = CM_Enable_DevNode(devdata.devInst, 0x00000000);
@@ -1413,6 +1446,10 @@ namespace CC30Workaround
                             {
                                 int devicestatus = 0, probnum = 0;
                                 int hr = CM_Get_DevNode_Status(ref devicestatus, ref probnum, devdata.devInst, CM_LOCATE_DEVNODE_NORMAL);
+                                if (hr != CR_SUCCESS)
+                                {
+                                    continue;
+                                }
                                 // Three disables back to back with no gap, then 1 s before
                                 // enabling.
                                 hr = CM_Disable_DevNode(devdata.devInst, 0x00000000);
@@ -1588,8 +1625,8 @@ namespace CC30Workaround
         }
 
         /// <summary>
-        /// Held across the device scan in Check_TBT3_Device_DisableEnable. It is released only at
-        /// the end of the try on the normal path.
+        /// Held across the device scan in Check_TBT3_Device_DisableEnable. It is released in the
+        /// finally, whether or not the scan throws.
         /// </summary>
         private static System.Threading.Mutex mutexTbt3 = new System.Threading.Mutex();
         /// <summary>
@@ -1644,7 +1681,6 @@ namespace CC30Workaround
                         }
                     }
                 }
-                mutexTbt3.ReleaseMutex();
             }
             catch
             {
@@ -1653,6 +1689,7 @@ namespace CC30Workaround
             finally
             {
                 if (hDev != IntPtr.Zero) SetupDiDestroyDeviceInfoList(hDev);
+                mutexTbt3.ReleaseMutex();
             }
         }
 
