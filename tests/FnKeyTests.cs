@@ -31,6 +31,12 @@ namespace Tests
         [Fact]
         public void SetBlueLightRamp_ScalesBlueOnlyWithinRange()
         {
+            // Each call releases its screen DC, so the call after these still gets one.
+            for (int i = 0; i < 5000; i++)
+            {
+                BlueLightFilter.SetBlueLightRamp(1.5);
+            }
+
             Assert.Equal(0, BlueLightFilter.SetBlueLightRamp(2));
             int[][] ramp = GammaRamp();
             Assert.Equal(Linear(), ramp[0]);
@@ -46,7 +52,12 @@ namespace Tests
         [Fact]
         public void ResetDeviceGammaRamp_RestoresLinearRamp()
         {
+            for (int i = 0; i < 5000; i++)
+            {
+                BlueLightFilter.ResetDeviceGammaRamp();
+            }
             BlueLightFilter.SetBlueLightRamp(1.5);
+            Assert.Equal(43520, GammaRamp()[2][255]);
 
             BlueLightFilter.ResetDeviceGammaRamp();
 
@@ -56,6 +67,11 @@ namespace Tests
         [Fact]
         public void SetDeviceGammaRamp_AppliesEachChannelsExponentAndNamesChannelOutOfRange()
         {
+            for (int i = 0; i < 5000; i++)
+            {
+                BlueLightFilter.SetDeviceGammaRamp(1.0, 1.0, 1.0);
+            }
+
             Assert.Equal(0, BlueLightFilter.SetDeviceGammaRamp(2.2, 1.0, 0.23));
             int[][] ramp = GammaRamp();
             // 0.5^2.2 * 65535 + 0.5 = 14263.4, cut to 14263.

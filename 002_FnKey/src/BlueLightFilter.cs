@@ -8,6 +8,9 @@ namespace FnKey
         [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr GetDC(IntPtr hWnd);
 
+        [DllImport("user32.dll")]
+        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
         [StructLayout(LayoutKind.Sequential)]
         public struct RAMP
         {
@@ -40,7 +43,8 @@ namespace FnKey
             ramp.Green = new UInt16[256];
             ramp.Blue = new UInt16[256];
             // The current ramp is read but every entry is overwritten below.
-            GetDeviceGammaRamp(GetDC(IntPtr.Zero), ref ramp);
+            IntPtr hDC = GetDC(IntPtr.Zero);
+            GetDeviceGammaRamp(hDC, ref ramp);
 
             for (int i = 0; i < 256; i++)
             {
@@ -49,7 +53,8 @@ namespace FnKey
                 ramp.Green[i] = (UInt16)(256 * i);
                 ramp.Blue[i] = (UInt16)(256 / range * i);
             }
-            SetDeviceGammaRamp(GetDC(IntPtr.Zero), ref ramp);
+            SetDeviceGammaRamp(hDC, ref ramp);
+            ReleaseDC(IntPtr.Zero, hDC);
             return 0;
         }
 
@@ -64,7 +69,8 @@ namespace FnKey
             ramp.Red = new UInt16[256];
             ramp.Green = new UInt16[256];
             ramp.Blue = new UInt16[256];
-            GetDeviceGammaRamp(GetDC(IntPtr.Zero), ref ramp);
+            IntPtr hDC = GetDC(IntPtr.Zero);
+            GetDeviceGammaRamp(hDC, ref ramp);
 
             for (int i = 0; i < 256; i++)
             {
@@ -72,7 +78,8 @@ namespace FnKey
                 ramp.Green[i] = (UInt16)(256 * i);
                 ramp.Blue[i] = (UInt16)(256 * i);
             }
-            SetDeviceGammaRamp(GetDC(IntPtr.Zero), ref ramp);
+            SetDeviceGammaRamp(hDC, ref ramp);
+            ReleaseDC(IntPtr.Zero, hDC);
         }
 
         /// <summary>
@@ -93,7 +100,8 @@ namespace FnKey
             ramp.Red = new UInt16[256];
             ramp.Green = new UInt16[256];
             ramp.Blue = new UInt16[256];
-            GetDeviceGammaRamp(GetDC(IntPtr.Zero), ref ramp);
+            IntPtr hDC = GetDC(IntPtr.Zero);
+            GetDeviceGammaRamp(hDC, ref ramp);
 
             for (int i = 0; i < 256; i++)
             {
@@ -103,7 +111,8 @@ namespace FnKey
                 ramp.Green[i] = (UInt16)Math.Min(65535.0, Math.Max(0.0, Math.Pow((i + 1) / 256.0, green) * 65535.0 + 0.5));
                 ramp.Blue[i] = (UInt16)Math.Min(65535.0, Math.Max(0.0, Math.Pow((i + 1) / 256.0, blue) * 65535.0 + 0.5));
             }
-            SetDeviceGammaRamp(GetDC(IntPtr.Zero), ref ramp);
+            SetDeviceGammaRamp(hDC, ref ramp);
+            ReleaseDC(IntPtr.Zero, hDC);
             return 0;
         }
     }

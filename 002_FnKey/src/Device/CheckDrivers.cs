@@ -75,21 +75,22 @@ namespace FnKey.Device
             {
                 // Enumerating every signed driver can be slow; any WMI failure leaves the flag
                 // false.
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPSignedDriver");
-
-                foreach (ManagementObject service in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPSignedDriver"))
+                using (ManagementObjectCollection drivers = searcher.Get())
                 {
-                    string DriverName = (string)service["Description"];
-                    string classID = (string)service["ClassGuid"];
-                    string DriverVersion = (string)service["DriverVersion"];
-                    // Only a null ClassGuid is skipped; a null Description would throw and end the
-                    // scan through the catch.
-                    if (classID != null)
-                        if (DriverName.Contains("Dynamic Tuning"))
-                        {
-                            isInstallDTT = true;
-                            break;
-                        }
+                    foreach (ManagementObject service in drivers)
+                    {
+                        string DriverName = (string)service["Description"];
+                        string classID = (string)service["ClassGuid"];
+                        string DriverVersion = (string)service["DriverVersion"];
+                        // A driver with no ClassGuid or no Description is skipped.
+                        if (classID != null && DriverName != null)
+                            if (DriverName.Contains("Dynamic Tuning"))
+                            {
+                                isInstallDTT = true;
+                                break;
+                            }
+                    }
                 }
             }
             catch
