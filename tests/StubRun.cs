@@ -33,7 +33,7 @@ namespace Tests
 
         public int Run(string keyword)
         {
-            string exe = Path.Combine(Root, "001_CC30Workaround", "bin", "Debug", "net48", "CC30Workaround.exe");
+            string exe = Path.Combine(Root, "CC30Workaround", "bin", "Debug", "net48", "CC30Workaround.exe");
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Root, "stubs", "run"), "mono " + exe + " " + keyword);
             start.UseShellExecute = false;
             start.EnvironmentVariables["STUB_DIR"] = Dir;
