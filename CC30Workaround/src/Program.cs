@@ -762,7 +762,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -789,8 +788,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == SystemGuid)
                     {
-                        // deviceID is not used afterwards.
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -822,20 +819,18 @@ namespace CC30Workaround
                                     // The parameters must be set before each SetupDiChangeState,
                                     // because that call acts on whatever was last stored for the
                                     // device.
-                                    change_state = SetupDiSetClassInstallParams(hDev, ref devdata, ref parms, (uint)Marshal.SizeOf(parms));
+                                    SetupDiSetClassInstallParams(hDev, ref devdata, ref parms, (uint)Marshal.SizeOf(parms));
                                     CheckError("SetupDiSetClassInstallParams");
-                                    change_state = SetupDiChangeState(hDev, ref devdata);
-                                    int error = Marshal.GetLastWin32Error();
+                                    SetupDiChangeState(hDev, ref devdata);
                                     CheckError("SetupDiChangeState");
                                     System.Threading.Thread.Sleep(2000);
 
                                     // The same parms are reused with only StateChange flipped. The
                                     // header stays DIF_PROPERTYCHANGE.
                                     parms.StateChange = (uint)StateChangeAction.Enable;
-                                    change_state = SetupDiSetClassInstallParams(hDev, ref devdata, ref parms, (uint)Marshal.SizeOf(parms));
+                                    SetupDiSetClassInstallParams(hDev, ref devdata, ref parms, (uint)Marshal.SizeOf(parms));
                                     CheckError("SetupDiSetClassInstallParams");
-                                    change_state = SetupDiChangeState(hDev, ref devdata);
-                                    error = Marshal.GetLastWin32Error();
+                                    SetupDiChangeState(hDev, ref devdata);
                                     CheckError("SetupDiChangeState");
                                 }
                                 return;
@@ -861,7 +856,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -883,7 +877,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == USB)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -899,10 +892,9 @@ namespace CC30Workaround
                                 if ((devicestatus & DN_HAS_PROBLEM) != 0)
                                 {
                                     DebugLog("Fix " + devicingInfo);
-                                    bool isRemoveDevcie = SetupDiRemoveDevice(hDev, ref devdata);
+                                    SetupDiRemoveDevice(hDev, ref devdata);
                                     System.Threading.Thread.Sleep(2000);
-                                    change_state = SetupDiChangeState(hDev, ref devdata);
-                                    int error = Marshal.GetLastWin32Error();
+                                    SetupDiChangeState(hDev, ref devdata);
                                     CheckError("SetupDiChangeState");
                                 }
                                 return;
@@ -929,7 +921,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -951,7 +942,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == USB)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -992,7 +982,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1014,7 +1003,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == MTD || devdata.classGuid == SCSIAdapter)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1063,7 +1051,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1085,7 +1072,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == Mouse)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1130,7 +1116,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1152,7 +1137,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == USB)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1205,7 +1189,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1227,7 +1210,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == SoftwareDevices)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1324,7 +1306,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1346,7 +1327,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == Media)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1416,7 +1396,6 @@ namespace CC30Workaround
 
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1438,7 +1417,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == Display)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1493,7 +1471,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1515,7 +1492,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == UCM)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1563,7 +1539,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1585,7 +1560,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == SystemGuid || devdata.classGuid == Software_Component)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1638,7 +1612,6 @@ namespace CC30Workaround
             mutexTbt3.WaitOne();
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1660,7 +1633,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == USB)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1702,7 +1674,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1724,7 +1695,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == Bluetooth)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {
@@ -1873,7 +1843,6 @@ namespace CC30Workaround
         {
             Guid guidSearch = Guid.Empty;
             IntPtr hDev = IntPtr.Zero;
-            bool change_state = false;
             try
             {
                 // 使用SetupDiGetClassDevs获取指定类型或所有类型的设备信息集
@@ -1894,7 +1863,6 @@ namespace CC30Workaround
                     devicingInfo = "";
                     if (devdata.classGuid == SoftwareDevices)
                     {
-                        String deviceID = devdata.devInst.ToString();
                         devicingInfo = GetStringPropertyForDevice(hDev, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (devicingInfo != null)
                         {

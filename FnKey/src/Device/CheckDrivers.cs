@@ -82,7 +82,6 @@ namespace FnKey.Device
                     {
                         string DriverName = (string)service["Description"];
                         string classID = (string)service["ClassGuid"];
-                        string DriverVersion = (string)service["DriverVersion"];
                         // A driver with no ClassGuid or no Description is skipped.
                         if (classID != null && DriverName != null)
                             if (DriverName.Contains("Dynamic Tuning"))
