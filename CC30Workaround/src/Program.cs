@@ -76,8 +76,7 @@ namespace CC30Workaround
 
         const UInt32 ERROR_INVALID_DATA = 13;
         /// <summary>
-        /// SetupDiEnumDeviceInfo reports this code when the index runs past the last device. The
-        /// enumeration loops compare against the literal 259, which is the same value.
+        /// SetupDiEnumDeviceInfo reports this code when the index runs past the last device.
         /// </summary>
         const UInt32 ERROR_NO_MORE_ITEMS = 259;
         const UInt32 ERROR_ELEMENT_NOT_FOUND = 1168;
@@ -717,14 +716,14 @@ namespace CC30Workaround
         public static int ScanForHardwareChanges()
         {
             UInt32 status;
-            UInt32 p = 0;
-            status = CM_Locate_DevNode(ref p, null, 0); //hardware tree root
+            UInt32 rootDevInst = 0;
+            status = CM_Locate_DevNode(ref rootDevInst, null, CM_LOCATE_DEVNODE_NORMAL); //hardware tree root
             if (status != CR_SUCCESS)
             {
                 return -1;   //can not locate root device instance
             }
             // With the asynchronous flag (4) this returns before the rescan has finished.
-            status = CM_Reenumerate_DevNode(p, 0x00000004); //CM_REENUMERATE_ASYNCHRONOUS
+            status = CM_Reenumerate_DevNode(rootDevInst, 0x00000004); //CM_REENUMERATE_ASYNCHRONOUS
             if (status != CR_SUCCESS)
             {
                 return -2;   //fail reenumerate root's child device instances
@@ -775,13 +774,13 @@ namespace CC30Workaround
                 devdata.cbSize = (uint)Marshal.SizeOf(devdata);
                 uint i = 0;
                 // The return value of SetupDiEnumDeviceInfo is ignored. The loop ends only when
-                // the last error reads 259. The index advances in the for header, so "continue"
-                // moves on to the next device.
+                // the last error reads ERROR_NO_MORE_ITEMS. The index advances in the for header,
+                // so "continue" moves on to the next device.
                 for (; ; i++)
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -870,7 +869,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -935,7 +934,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -996,7 +995,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1065,7 +1064,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1130,7 +1129,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1203,7 +1202,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1320,7 +1319,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1410,7 +1409,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1485,7 +1484,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1553,7 +1552,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1626,7 +1625,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1688,7 +1687,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
@@ -1856,7 +1855,7 @@ namespace CC30Workaround
                 {
                     // 使用SetupDiEnumDeviceInfo获取设备信息集中的设备列表
                     SetupDiEnumDeviceInfo(hDev, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == 259)
+                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
                         break;
                     }
