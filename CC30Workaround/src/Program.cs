@@ -53,7 +53,7 @@ namespace CC30Workaround
         static Guid Bluetooth = new Guid("e0cbf06c-cd8b-4647-bb8a-263b43f0f974");
 
         /// <summary>
-        /// This struct is declared but none of the shown code uses it.
+        /// This struct is declared but nothing in this program passes it.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct COPYDATASTRUCT
@@ -571,55 +571,52 @@ namespace CC30Workaround
 
             //enable Modern Standby nPower Control
             //VEN_10EC&DEV_8168&SUBSYS_96001558
-            string lanKey2168 = @"SYSTEM\ControlSet001\Enum\PCI\VEN_10EC&DEV_8168&SUBSYS_96001558&REV_15\01000000684CE00000\Device Parameters\WDF";
-            RegistryKey hklm1168 = Registry.LocalMachine;
-            // Opened through hklm, not hklm1168. Both refer to HKEY_LOCAL_MACHINE. A null result
-            // means this exact device instance is absent, and the block is skipped.
-            RegistryKey search1168 = hklm.OpenSubKey(lanKey2168, true);
+            string lanKey96001558 = @"SYSTEM\ControlSet001\Enum\PCI\VEN_10EC&DEV_8168&SUBSYS_96001558&REV_15\01000000684CE00000\Device Parameters\WDF";
+            // A null result means this exact device instance is absent, and the block is skipped.
+            RegistryKey search96001558 = hklm.OpenSubKey(lanKey96001558, true);
 
-            if (search1168 != null)
+            if (search96001558 != null)
             {
-                string[] subValueList1168 = search1168.GetValueNames();
-                foreach (string subValue in subValueList1168)
+                string[] subValueList96001558 = search96001558.GetValueNames();
+                foreach (string subValue in subValueList96001558)
                 {
                     // A value is written only if it already exists under this key. Missing values
                     // are not created.
                     if (subValue.Equals("IdleInWorkingState"))
                     {
-                        tmpKey = search1168.ToString();
+                        tmpKey = search96001558.ToString();
                         Registry.SetValue(tmpKey, "IdleInWorkingState", 1, Microsoft.Win32.RegistryValueKind.DWord);
                         DebugLog("CC30workaround, Enable Realtek PCIe GBE Family Controller, IdleInWorkingState=1");
                     }
 
                     if (subValue.Equals("WakeFromSleepState"))
                     {
-                        tmpKey = search1168.ToString();
+                        tmpKey = search96001558.ToString();
                         Registry.SetValue(tmpKey, "WakeFromSleepState", 1, Microsoft.Win32.RegistryValueKind.DWord);
                         DebugLog("CC30workaround, Enable Realtek PCIe GBE Family Controller, WakeFromSleepState=1");
                     }
                 }
             }
             //VEN_10EC&DEV_8168&SUBSYS_A5011558
-            string lanKey28168 = @"SYSTEM\ControlSet001\Enum\PCI\VEN_10EC&DEV_8168&SUBSYS_A5011558&REV_15\01000000684CE00000\Device Parameters\WDF";
-            RegistryKey hklm28168 = Registry.LocalMachine;
+            string lanKeyA5011558 = @"SYSTEM\ControlSet001\Enum\PCI\VEN_10EC&DEV_8168&SUBSYS_A5011558&REV_15\01000000684CE00000\Device Parameters\WDF";
             // Same handling as the block above, for the second subsystem ID.
-            RegistryKey search28168 = hklm.OpenSubKey(lanKey28168, true);
+            RegistryKey searchA5011558 = hklm.OpenSubKey(lanKeyA5011558, true);
 
-            if (search28168 != null)
+            if (searchA5011558 != null)
             {
-                string[] subValueList28168 = search28168.GetValueNames();
-                foreach (string subValue in subValueList28168)
+                string[] subValueListA5011558 = searchA5011558.GetValueNames();
+                foreach (string subValue in subValueListA5011558)
                 {
                     if (subValue.Equals("IdleInWorkingState"))
                     {
-                        tmpKey = search28168.ToString();
+                        tmpKey = searchA5011558.ToString();
                         Registry.SetValue(tmpKey, "IdleInWorkingState", 1, Microsoft.Win32.RegistryValueKind.DWord);
                         DebugLog("CC30workaround, Enable Realtek PCIe GBE Family Controller, IdleInWorkingState=1");
                     }
 
                     if (subValue.Equals("WakeFromSleepState"))
                     {
-                        tmpKey = search28168.ToString();
+                        tmpKey = searchA5011558.ToString();
                         Registry.SetValue(tmpKey, "WakeFromSleepState", 1, Microsoft.Win32.RegistryValueKind.DWord);
                         DebugLog("CC30workaround, Enable Realtek PCIe GBE Family Controller, WakeFromSleepState=1");
                     }
@@ -634,10 +631,10 @@ namespace CC30Workaround
         {
             // Fixed device-instance path. If the instance is absent the key opens as null, and
             // only a log line is written.
-            string lanKey = @"SYSTEM\CurrentControlSet\Enum\USB\VID_04F3&PID_0C63\5&2698d51a&0&5\Device Parameters\WDF";
+            string fingerPrintKey = @"SYSTEM\CurrentControlSet\Enum\USB\VID_04F3&PID_0C63\5&2698d51a&0&5\Device Parameters\WDF";
 
             RegistryKey pRegKey = Registry.LocalMachine;
-            pRegKey = pRegKey.OpenSubKey(lanKey, true);
+            pRegKey = pRegKey.OpenSubKey(fingerPrintKey, true);
             if (pRegKey != null)
             {
                 // SetValue with an int writes a DWORD 0, which turns IdleInWorkingState off.
@@ -734,7 +731,7 @@ namespace CC30Workaround
 
         private const int CR_SUCCESS = 0x00000000;
         /// <summary>
-        /// These Device* values are not used by the shown code.
+        /// These Device* values are not used by this program.
         /// </summary>
         const int DeviceFailed = 0x00000000;
         const int DeviceDisabled = 0x00000001;
@@ -1043,8 +1040,8 @@ namespace CC30Workaround
         }
 
         /// <summary>
-        /// Here the index advances only at the loop bottom. Any "continue" added inside the loop
-        /// would retry the same index forever, so none must be added.
+        /// Here the index advances at the loop bottom and before the "continue". Any "continue"
+        /// added inside the loop must advance it too, or the same index is retried forever.
         /// </summary>
         public static void FixNHxxEREP_PS2Mouse_DisableEnable()
         {
@@ -1257,9 +1254,9 @@ namespace CC30Workaround
         /// </summary>
         public static void NP60HPHL_RemoveHDRLimit()
         {
-            string display_key_parrent = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+            string display_key_parent = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
 
-            RegistryKey reg_display_key_parent = Registry.LocalMachine.OpenSubKey(display_key_parrent, true);
+            RegistryKey reg_display_key_parent = Registry.LocalMachine.OpenSubKey(display_key_parent, true);
             string[] display_key_sub_list = reg_display_key_parent.GetSubKeyNames();
             foreach (string display_key_sub in display_key_sub_list)
             {
@@ -1279,9 +1276,9 @@ namespace CC30Workaround
         /// </summary>
         public static void NP60PNPHL_FixS3ResumeScreenFlicker()
         {
-            string display_key_parrent = @"SYSTEM\ControlSet001\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+            string display_key_parent = @"SYSTEM\ControlSet001\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
 
-            RegistryKey reg_display_key_parent = Registry.LocalMachine.OpenSubKey(display_key_parrent, true);
+            RegistryKey reg_display_key_parent = Registry.LocalMachine.OpenSubKey(display_key_parent, true);
             string[] display_key_sub_list = reg_display_key_parent.GetSubKeyNames();
             foreach (string display_key_sub in display_key_sub_list)
             {
@@ -1378,8 +1375,8 @@ namespace CC30Workaround
         public static void NP60PNPHL_FixS3ResumeScreenFlickerAndDisableEnableIntelVGA()
         {
 
-            string display_key_parrent = @"SYSTEM\ControlSet001\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
-            RegistryKey reg_display_key_parent = Registry.LocalMachine.OpenSubKey(display_key_parrent, true);
+            string display_key_parent = @"SYSTEM\ControlSet001\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+            RegistryKey reg_display_key_parent = Registry.LocalMachine.OpenSubKey(display_key_parent, true);
             string[] display_key_sub_list = reg_display_key_parent.GetSubKeyNames();
             foreach (string display_key_sub in display_key_sub_list)
             {
@@ -1567,7 +1564,7 @@ namespace CC30Workaround
                             if (devicingInfo.Contains("DD8E82AE-334B-49A2-AEAE-AEB0FD5C40DD") || //for DTT
                                 devicingInfo.Contains("SWC\\VID8086_DTT_1.0"))
                             {
-                                DebugLog("CC30workaround, Found, devicepath=" + devicingInfo.ToString());
+                                DebugLog("CC30workaround, Found, devicepath=" + devicingInfo);
 
                                 int devicestatus = 0, probnum = 0;
                                 int hr = CM_Get_DevNode_Status(ref devicestatus, ref probnum, devdata.devInst, CM_LOCATE_DEVNODE_NORMAL);
@@ -1699,7 +1696,7 @@ namespace CC30Workaround
                         {
                             if (devicingInfo.Contains("USB\\VID_8087&PID_0029"))
                             {
-                                MessageBox.Show("Found, devicepath=" + devicingInfo.ToString());
+                                MessageBox.Show("Found, devicepath=" + devicingInfo);
 
                                 int devicestatus = 0, probnum = 0;
                                 int hr = CM_Get_DevNode_Status(ref devicestatus, ref probnum, devdata.devInst, CM_LOCATE_DEVNODE_NORMAL);
@@ -1738,16 +1735,16 @@ namespace CC30Workaround
         /// </summary>
         private static void DeviceDisableEnable(Object obj)
         {
-            uint objTmp = (uint)obj;
-            DebugLog("CC30workaround, DeviceDisableEnable, devInst=" + objTmp.ToString());
-            int hr = CM_Disable_DevNode(objTmp, 0x00000000);
+            uint devInst = (uint)obj;
+            DebugLog("CC30workaround, DeviceDisableEnable, devInst=" + devInst.ToString());
+            int hr = CM_Disable_DevNode(devInst, 0x00000000);
             System.Threading.Thread.Sleep(100);
-            hr = CM_Disable_DevNode(objTmp, 0x00000000);
+            hr = CM_Disable_DevNode(devInst, 0x00000000);
             System.Threading.Thread.Sleep(100);
-            hr = CM_Disable_DevNode(objTmp, 0x00000000);
+            hr = CM_Disable_DevNode(devInst, 0x00000000);
             System.Threading.Thread.Sleep(2000);
-            hr = CM_Enable_DevNode(objTmp, 0x00000000);
-            DebugLog("CC30workaround, DeviceDisableEnable, devInst=" + objTmp.ToString() + " done.");
+            hr = CM_Enable_DevNode(devInst, 0x00000000);
+            DebugLog("CC30workaround, DeviceDisableEnable, devInst=" + devInst.ToString() + " done.");
         }
         /// <summary>
         /// Writes IdleInWorkingState as a DWORD under one fixed instance subkey of every PCI
@@ -1764,7 +1761,7 @@ namespace CC30Workaround
             // This runs before the try, so a missing PCI key throws here, outside the logging
             // catch.
             string[] subKeyList = pRegKey.GetSubKeyNames();
-            String lanKey152C = "";
+            String lanWdfKey = "";
 
             try
             {
@@ -1772,13 +1769,11 @@ namespace CC30Workaround
                 {
                     if (subKey.ToLower().Contains("ven_10ec") && subKey.ToLower().Contains("dev_8168"))
                     {
-                        lanKey152C = @"HKEY_LOCAL_MACHINE\SYSTEM\ControlSet001\Enum\PCI\" + subKey + "\\01000000684CE00000\\Device Parameters\\WDF";
-                        DebugLog("CC30workaround, CheckRealtekLanPowerSaving, lanKey=" + lanKey152C);
+                        lanWdfKey = @"HKEY_LOCAL_MACHINE\SYSTEM\ControlSet001\Enum\PCI\" + subKey + "\\01000000684CE00000\\Device Parameters\\WDF";
+                        DebugLog("CC30workaround, CheckRealtekLanPowerSaving, lanKey=" + lanWdfKey);
                         
-                        // Boxed int so that RegistryValueKind.DWord accepts it. 0 turns idle off
-                        // and 1 turns it on.
-                        object objTmp = value;
-                        Registry.SetValue(lanKey152C, "IdleInWorkingState", objTmp, Microsoft.Win32.RegistryValueKind.DWord);
+                        // 0 turns idle off and 1 turns it on.
+                        Registry.SetValue(lanWdfKey, "IdleInWorkingState", value, Microsoft.Win32.RegistryValueKind.DWord);
                         DebugLog("CC30workaround, CheckRealtekLanPowerSaving, IdleInWorkingState=" + value.ToString());
                     }
                 }
@@ -1805,8 +1800,8 @@ namespace CC30Workaround
             DebugLog("CC30workaround, Set WMI 4, Sub-Command 34, Offset= 1");
             System.Threading.Thread.Sleep(100);
             // obj must be a boxed uint. Any other boxed type throws on unboxing.
-            uint objTmp = (uint)obj;
-            int hr = CM_Enable_DevNode(objTmp, 0x00000000);
+            uint devInst = (uint)obj;
+            int hr = CM_Enable_DevNode(devInst, 0x00000000);
             System.Threading.Thread.Sleep(100);//wait node enable, than we do CC7 workaroubd
             SetDeviceRemovable();
             DebugLog("CC30workaround, NVPCF ON");
@@ -1818,12 +1813,12 @@ namespace CC30Workaround
         /// </summary>
         private static void NVPCF_Disable(object obj)
         {
-            uint objTmp = (uint)obj;
-            int hr = CM_Disable_DevNode(objTmp, 0x00000000);
+            uint devInst = (uint)obj;
+            int hr = CM_Disable_DevNode(devInst, 0x00000000);
             System.Threading.Thread.Sleep(100);
-            hr = CM_Disable_DevNode(objTmp, 0x00000000);
+            hr = CM_Disable_DevNode(devInst, 0x00000000);
             System.Threading.Thread.Sleep(100);
-            hr = CM_Disable_DevNode(objTmp, 0x00000000);
+            hr = CM_Disable_DevNode(devInst, 0x00000000);
             DebugLog("CC30workaround, NVPCF OFF");
             System.Threading.Thread.Sleep(100);
             byte[] inData = new byte[256];
